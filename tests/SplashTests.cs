@@ -10,7 +10,7 @@ namespace AlviTo.UpdateSplash.Tests
 {
     public class SplashTests
     {
-        // The net48 program, loaded as the program reads itself; only members that touch no WPF type run here.
+        // The built net48 program; only its resources and members that touch no WPF type can run here.
         private static readonly Assembly Exe =
             Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "UpdateSplash.exe"));
 
