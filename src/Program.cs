@@ -118,7 +118,7 @@ namespace AlviTo.UpdateSplash
                 try { Window.DragMove(); } catch { /* can race with a close */ }
             };
             ((Button)Find("MinBtn")).Click += (s, e) => Window.WindowState = WindowState.Minimized;
-            ((Button)(object)uiClose).Click += (s, e) => Window.Close();
+            ((Button)uiClose).Click += (s, e) => Window.Close();
             ((Button)Find("DownloadBtn")).Click += (s, e) =>
             {
                 // https only: the URL comes from the config and is treated as untrusted.
